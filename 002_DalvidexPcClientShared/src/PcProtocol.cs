@@ -3,6 +3,16 @@ using System.Text.Json.Serialization;
 namespace Dalvidex.PcClient.Shared;
 
 /// <summary>
+/// One command to a PC: the command name, the PC it is meant for (empty = any PC) and its data.
+/// </summary>
+public sealed class PcRequest
+{
+    [JsonPropertyName("cmd")] public string Cmd { get; set; } = "";
+    [JsonPropertyName("device_id")] public string? IntendedDeviceId { get; set; }
+    [JsonPropertyName("payload")] public PcRequestPayload? Payload { get; set; }
+}
+
+/// <summary>
 /// The wire format between the POS server and the PC agents. The request
 /// carries the commands and data the server sends to a PC; the agent
 /// answers with a <see cref="PcResponse"/>. This file is the single source
@@ -281,4 +291,55 @@ public sealed class PcResponse
     /// the update being pushed.
     /// </summary>
     [JsonPropertyName("update_received_bytes")] public long? UpdateReceivedBytes { get; set; }
+}
+
+
+/// <summary>One item of a customer's order: the menu item, its variation and how many.</summary>
+public sealed class CafeOrderItemDto
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("variation_id")] public string? VariationId { get; set; }
+    [JsonPropertyName("qty")] public int Qty { get; set; }
+}
+
+/// <summary>
+/// A customer request waiting for the cashier: an order, more time, a login or a logout. Only the
+/// fields of its type are filled; the login password goes to the paired POS alone.
+/// </summary>
+public sealed class PendingRequestDto
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("type")] public string Type { get; set; } = "";
+    [JsonPropertyName("created_at")] public string CreatedAt { get; set; } = "";
+    [JsonPropertyName("items")] public List<CafeOrderItemDto>? Items { get; set; }
+    [JsonPropertyName("minutes")] public int? Minutes { get; set; }
+    [JsonPropertyName("phone")] public string? Phone { get; set; }
+    [JsonPropertyName("password")] public string? Password { get; set; }
+}
+
+/// <summary>One journal event: its sequence number, when it happened, its kind and its detail.</summary>
+public sealed class PcEventDto
+{
+    [JsonPropertyName("seq")] public long Seq { get; set; }
+    [JsonPropertyName("at")] public string At { get; set; } = "";
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("detail")] public Dictionary<string, string>? Detail { get; set; }
+}
+
+/// <summary>One log file handed to the cashier: its name, last write time, size and text.</summary>
+public sealed class LogFileDto
+{
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("modified_at")] public string ModifiedAt { get; set; } = "";
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("content")] public string Content { get; set; } = "";
+}
+
+/// <summary>One capture of the PC's desktop, as an encoded image.</summary>
+public sealed class ScreenDto
+{
+    [JsonPropertyName("mime")] public string Mime { get; set; } = "";
+    [JsonPropertyName("width")] public int Width { get; set; }
+    [JsonPropertyName("height")] public int Height { get; set; }
+    [JsonPropertyName("image_base64")] public string ImageBase64 { get; set; } = "";
 }

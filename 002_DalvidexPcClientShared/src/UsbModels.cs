@@ -147,3 +147,15 @@ public sealed class PhoneStorageReport
     [JsonPropertyName("capacity_bytes")] public long CapacityBytes { get; set; }
     [JsonPropertyName("shell_path")] public string ShellPath { get; set; } = "";
 }
+
+/// <summary>One portable device present on this PC and what the policy did with it.</summary>
+public sealed class UsbDeviceDto
+{
+    /// <summary>"storage", "phone", "phone_charging" or "tethering".</summary>
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("vendor")] public string Vendor { get; set; } = "";
+    [JsonPropertyName("drive_letter")] public string? DriveLetter { get; set; }
+    /// <summary>"allowed", "read_only", "charged" or "blocked".</summary>
+    [JsonPropertyName("action")] public string Action { get; set; } = "";
+}
