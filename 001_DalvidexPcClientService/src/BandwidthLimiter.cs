@@ -30,6 +30,8 @@ public sealed class BandwidthLimiter : BackgroundService
     /// at the same time.
     private readonly object _applyGate = new();
 
+    private bool _toldNoQos;
+
     public BandwidthLimiter(PolicyStore policy, UsageMeter usage,
         ILogger<BandwidthLimiter> log)
     {
@@ -126,6 +128,13 @@ public sealed class BandwidthLimiter : BackgroundService
 
     private void RunPowerShell(string command)
     {
+        // QoS policies exist on Windows alone: elsewhere say so once and leave the network be.
+        if (!OperatingSystem.IsWindows())
+        {
+            if (!_toldNoQos) _log.LogWarning("upload caps need Windows QoS policies; none applied here");
+            _toldNoQos = true;
+            return;
+        }
         try
         {
             var psi = new ProcessStartInfo

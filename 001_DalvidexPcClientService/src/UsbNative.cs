@@ -27,7 +27,7 @@ internal static class UsbNative
     public const int BusTypeUsb = 7;
 
     private const uint IoctlStorageQueryProperty = 0x002D1400;
-    private const uint IoctlStorageGetDeviceNumber = 0x002D0C00;
+    private const uint IoctlStorageGetDeviceNumber = 0x002D1080;
     private const uint IoctlDiskPerformance = 0x00070020; // IOCTL_DISK_PERFORMANCE
     private const uint IoctlDiskGetLengthInfo = 0x0007405C; // IOCTL_DISK_GET_LENGTH_INFO
     private const uint FsctlLockVolume = 0x00090018;

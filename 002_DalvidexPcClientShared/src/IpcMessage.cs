@@ -74,3 +74,12 @@ public sealed record IpcCafeResultEvent(string RequestType, string Result, strin
 
 /// <summary>A device was plugged in: whether it was blocked or allowed, what it is, and the policy.</summary>
 public sealed record IpcUsbNoticeEvent(string Notice, string DeviceKind, string DeviceName, UsbPolicyDto Policy);
+
+/// <summary>The session timer as the POS last set it, for the HUD's countdown.</summary>
+public sealed record IpcTimerEvent(long RemainingMs, bool Limited, long SetAtUnixMs, long? SessionElapsedMs);
+
+/// <summary>The USB devices present and the policy they are under, for the HUD's USB meter.</summary>
+public sealed record IpcUsbEvent(UsbStatusDto Status, UsbPolicyDto Policy);
+
+/// <summary>The cashier asked for this PC's screen: capture it no wider than MaxWidth and reply with RequestId.</summary>
+public sealed record IpcScreenRequest(string RequestId, int MaxWidth);

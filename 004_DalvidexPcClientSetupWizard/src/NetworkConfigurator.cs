@@ -184,7 +184,7 @@ public sealed class NetworkConfigurator
         }
         _log(restored ? "network: previous settings restored"
                       : "network: previous settings could NOT be restored");
-        return restored ? ApplyOutcome.Reverted : ApplyOutcome.RevertFailed;
+        return restored ? ApplyOutcome.RestoredPrevious : ApplyOutcome.RestoreFailed;
     }
 
     /// DNS servers first, then the address, mask and gateway

@@ -102,7 +102,7 @@ public partial class SetupWindow : Window
     private bool FirstSetupIsOver()
     {
         // Ordinary launches have no hold.
-        if (!SetupHold.IsRequested || !File.Exists(DeviceIdentity.ClaimedFlagPath)) return false;
+        if (SetupHold.StartedAtUtc() is null || !File.Exists(DeviceIdentity.ClaimedFlagPath)) return false;
         // First setup ends on reaching Done, or after 3 minutes with no click or key press. The
         // idle clock only counts once the claimed-flag file exists.
         return _page == WizardPage.Done || DateTime.UtcNow - _lastInputAtUtc >= LinkedIdleLimit;
