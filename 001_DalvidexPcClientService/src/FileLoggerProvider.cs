@@ -5,17 +5,15 @@ namespace Dalvidex.PcClient.Service;
 
 /// <summary>
 /// The service's log on disk: one file a day under <c>ConfigDirectory/logs</c>, which
-/// <see cref="LogCollector"/> hands to the POS when support asks. Two weeks are kept.
+/// <see cref="LogCollector"/> hands to the POS when support asks.
 /// </summary>
 public sealed class FileLoggerProvider : ILoggerProvider
 {
     public static readonly string LogDirectory = Path.Combine(DeviceIdentity.ConfigDirectory, "logs");
     private const string FilePrefix = "service-";
-    private static readonly TimeSpan Kept = TimeSpan.FromDays(14);
 
     // One gate for every category: lines from all loggers go to the same file.
     private static readonly object _gate = new();
-    private static DateTime _prunedFor;
 
     public ILogger CreateLogger(string categoryName) => new FileLogger(categoryName[(categoryName.LastIndexOf('.') + 1)..]);
 
@@ -29,20 +27,9 @@ public sealed class FileLoggerProvider : ILoggerProvider
             try
             {
                 Directory.CreateDirectory(LogDirectory);
-                var today = DateTime.Today;
-                File.AppendAllText(Path.Combine(LogDirectory, $"{FilePrefix}{today:yyyy-MM-dd}.log"), line);
-                if (_prunedFor != today) Prune(today);
+                File.AppendAllText(Path.Combine(LogDirectory, $"{FilePrefix}{DateTime.Today:yyyy-MM-dd}.log"), line);
             }
             catch { }
-        }
-    }
-
-    private static void Prune(DateTime today)
-    {
-        _prunedFor = today;
-        foreach (var file in Directory.GetFiles(LogDirectory, FilePrefix + "*.log"))
-        {
-            if (File.GetLastWriteTime(file) < today - Kept) File.Delete(file);
         }
     }
 

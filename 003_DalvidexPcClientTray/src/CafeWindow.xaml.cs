@@ -203,7 +203,7 @@ public partial class CafeWindow : Window
         });
         text.Children.Add(new TextBlock
         {
-            Text = CafeMoney.Format(item.Price, menu.CurrencyEn, menu.CurrencyAr),
+            Text = Strings.CustomerMoney(item.Price, menu.CurrencyEn, menu.CurrencyAr),
             Foreground = Dim,
             FontSize = 12,
             Margin = new Thickness(0, 1, 0, 0),
@@ -301,7 +301,7 @@ public partial class CafeWindow : Window
             if (item != null)
                 total += item.Price * count;
         }
-        FooterTotal.Text = CafeMoney.Format(total, menu.CurrencyEn, menu.CurrencyAr);
+        FooterTotal.Text = Strings.CustomerMoney(total, menu.CurrencyEn, menu.CurrencyAr);
         // Sending needs a positive total, so a cart made up only of zero-priced items cannot be
         // sent.
         var canSend = total > 0 && !_sending;
@@ -432,7 +432,7 @@ public partial class CafeWindow : Window
         });
         var total = new TextBlock
         {
-            Text = CafeMoney.Format(bill.Total, bill.CurrencyEn, bill.CurrencyAr),
+            Text = Strings.CustomerMoney(bill.Total, bill.CurrencyEn, bill.CurrencyAr),
             Foreground = Amber,
             FontSize = 20,
             FontWeight = FontWeights.Bold,
@@ -447,7 +447,7 @@ public partial class CafeWindow : Window
     /// </summary>
     private UIElement CustomerCard(CustomerSessionDto customer)
     {
-        string Money(double amount) => CafeMoney.Format(amount, customer.CurrencyEn, customer.CurrencyAr);
+        string Money(double amount) => Strings.CustomerMoney(amount, customer.CurrencyEn, customer.CurrencyAr);
 
         var inner = new StackPanel();
         inner.Children.Add(new TextBlock
@@ -535,7 +535,7 @@ public partial class CafeWindow : Window
         row.Children.Add(nameText);
         var amountText = new TextBlock
         {
-            Text = (amount < 0 ? "− " : "") + CafeMoney.Format(Math.Abs(amount), bill.CurrencyEn, bill.CurrencyAr),
+            Text = (amount < 0 ? "− " : "") + Strings.CustomerMoney(Math.Abs(amount), bill.CurrencyEn, bill.CurrencyAr),
             Foreground = amount < 0 ? new SolidColorBrush(Color.FromRgb(0x4A, 0xC4, 0x7A)) : Dim,
             FontSize = 13.5,
             VerticalAlignment = VerticalAlignment.Center,
