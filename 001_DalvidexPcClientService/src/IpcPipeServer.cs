@@ -57,8 +57,9 @@ public sealed class IpcPipeServer : BackgroundService
         }
     }
 
-    /// <summary>Tells every tray whether to show the lock screen now.</summary>
-    public void BroadcastCurrentState() => Broadcast(CurrentState());
+    /// <summary>Tells every tray whether to show the lock screen now. Read under the gate, so of two
+    /// changes racing the later state is the one the trays keep.</summary>
+    public void BroadcastCurrentState() { lock (_gate) Broadcast(CurrentState()); }
 
     /// <summary>
     /// Asks the tray for a capture of the user's screen. Null when no tray is connected or none

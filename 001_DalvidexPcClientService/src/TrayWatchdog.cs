@@ -67,7 +67,9 @@ public sealed class TrayWatchdog : BackgroundService
         {
             try
             {
-                var running = Process.GetProcessesByName(TrayProcessName).Select(p => p.SessionId).ToHashSet();
+                var trays = Process.GetProcessesByName(TrayProcessName);
+                var running = trays.Select(p => p.SessionId).ToHashSet();
+                foreach (var p in trays) p.Dispose();
                 foreach (var session in UserSession.ActiveSessionIds().Where(s => !running.Contains(s)))
                     StartTray(trayPath, session);
             }

@@ -12,7 +12,7 @@ namespace Dalvidex.PcClient.Tray;
 /// </summary>
 public partial class HudWindow : Window
 {
-    private readonly HudClock _clock = new();
+    private HudClock _clock = new();
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
     private bool _locked;
     private bool _adminOverride;
@@ -39,6 +39,9 @@ public partial class HudWindow : Window
 
     public void SetLocked(bool locked)
     {
+        // Locking ends the session (the service disarms its timer): a stale clock would offer more
+        // time the service refuses and warn during a later master unlock; the customer is gone too.
+        if (locked && !_locked) { _clock = new(); HasCustomer = false; }
         _locked = locked;
         UpdateTime();
         RefreshCafeUi();

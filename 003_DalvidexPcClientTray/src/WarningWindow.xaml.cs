@@ -23,7 +23,8 @@ public partial class WarningWindow : Window
     public WarningWindow()
     {
         InitializeComponent();
-        _hideTimer.Tick += (_, _) => Hide();
+        // One tick per banner: a DispatcherTimer repeats until stopped.
+        _hideTimer.Tick += (_, _) => { _hideTimer.Stop(); Hide(); };
         SizeChanged += (_, _) => AnchorTop();
     }
 
