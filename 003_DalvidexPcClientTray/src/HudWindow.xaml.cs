@@ -134,4 +134,12 @@ public partial class HudWindow : Window
     private void OnTimeClicked(object sender, MouseButtonEventArgs e) => TimeRequested?.Invoke(this, EventArgs.Empty);
 
     private void OnLogoutClicked(object sender, MouseButtonEventArgs e) => LogoutRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>Where the HUD's popups open, as the cafe panel does: right-aligned, just above the HUD.</summary>
+    internal static void PlaceAbove(Window popup)
+    {
+        var area = SystemParameters.WorkArea;
+        popup.Left = area.Right - popup.ActualWidth - 16;
+        popup.Top = area.Bottom - popup.ActualHeight - 72;
+    }
 }

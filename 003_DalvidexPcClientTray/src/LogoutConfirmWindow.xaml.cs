@@ -14,7 +14,7 @@ public partial class LogoutConfirmWindow : Window
     {
         InitializeComponent();
         Deactivated += (_, _) => Hide();
-        SizeChanged += (_, _) => AnchorAboveHud();
+        SizeChanged += (_, _) => HudWindow.PlaceAbove(this);
     }
 
     public event EventHandler? Confirmed;
@@ -28,19 +28,11 @@ public partial class LogoutConfirmWindow : Window
         ConfirmLabel.Text = Strings.HudLogout;
         ButtonRow.Visibility = Visibility.Visible;
         Show();
-        AnchorAboveHud();
+        HudWindow.PlaceAbove(this);
         Activate();
     }
 
     public void HideNow() => Hide();
-
-    /// <summary>Where the cafe panel opens: right-aligned, just above the HUD.</summary>
-    private void AnchorAboveHud()
-    {
-        var area = SystemParameters.WorkArea;
-        Left = area.Right - ActualWidth - 16;
-        Top = area.Bottom - ActualHeight - 72;
-    }
 
     private void OnCancelClicked(object sender, MouseButtonEventArgs e) => HideNow();
 

@@ -28,7 +28,7 @@ public partial class TimeWindow : Window
             if (!_sending)
                 Hide();
         };
-        SizeChanged += (_, _) => AnchorAboveHud();
+        SizeChanged += (_, _) => HudWindow.PlaceAbove(this);
     }
 
     /// <summary>Raised once the service has queued the request for the cashier.</summary>
@@ -43,19 +43,11 @@ public partial class TimeWindow : Window
         foreach (var minutes in Choices) ChoicePanel.Children.Add(ChoiceButton(minutes));
         SetError(null);
         Show();
-        AnchorAboveHud();
+        HudWindow.PlaceAbove(this);
         Activate();
     }
 
     public void HideNow() => Hide();
-
-    /// <summary>Where the cafe panel opens: right-aligned, just above the HUD.</summary>
-    private void AnchorAboveHud()
-    {
-        var area = SystemParameters.WorkArea;
-        Left = area.Right - ActualWidth - 16;
-        Top = area.Bottom - ActualHeight - 72;
-    }
 
     private Border ChoiceButton(int minutes)
     {
