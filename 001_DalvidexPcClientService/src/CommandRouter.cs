@@ -436,7 +436,8 @@ public sealed class CommandRouter
                 Ok = false,
                 DeviceId = _state.DeviceId,
                 Version = _updater.InstalledVersion,
-                Error = result.Error
+                Error = result.Error,
+                UpdateReceivedBytes = result.ReceivedBytes
             };
         }
 

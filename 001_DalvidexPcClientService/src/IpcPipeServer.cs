@@ -38,7 +38,12 @@ public sealed class IpcPipeServer : BackgroundService
     {
         _state = state;
         _log = log;
-        _state.Changed += (_, _) => BroadcastCurrentState();
+        _state.Changed += (_, snap) =>
+        {
+            // A lock ends the session: a tray that connects later gets nothing of the previous customer.
+            if (snap.Locked) lock (_gate) { _lastTimer = null; _lastCustomer = null; }
+            BroadcastCurrentState();
+        };
     }
 
     /// <summary>Sends a message to every tray connected now.</summary>

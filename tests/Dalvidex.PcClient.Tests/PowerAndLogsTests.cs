@@ -103,7 +103,9 @@ public sealed class PowerAndLogsTests
 
             Assert.Equal(0, h.FromPos("update-begin", Begin(sha)).UpdateReceivedBytes);
             Assert.Equal(1000, h.FromPos("update-chunk", Chunk(0, 0, 1000)).UpdateReceivedBytes);
-            Assert.Equal("offset_mismatch", h.FromPos("update-chunk", Chunk(500, 500, 1500)).Error);
+            var mismatch = h.FromPos("update-chunk", Chunk(500, 500, 1500));
+            Assert.Equal("offset_mismatch", mismatch.Error);
+            Assert.Equal(1000, mismatch.UpdateReceivedBytes); // where the cashier resumes
             Assert.Equal(1000, h.FromPos("update-begin", Begin(sha)).UpdateReceivedBytes); // announced again: resumes
             Assert.Equal(3000, h.FromPos("update-chunk", Chunk(1000, 1000, 3000)).UpdateReceivedBytes);
 

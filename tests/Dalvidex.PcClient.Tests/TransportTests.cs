@@ -100,6 +100,14 @@ public sealed class TransportTests
         using var tray = new IpcClient();
         try
         {
+            // The previous session's timer and customer end with the lock.
+            state.SetLocked(false, admin: false);
+            pipe.Broadcast(new IpcMessage { Type = IpcMessageType.TimerState, RemainingMs = 60_000, Limited = true });
+            pipe.Broadcast(new IpcMessage
+            {
+                Type = IpcMessageType.CustomerChanged,
+                Customer = new CustomerSessionDto { Active = true, Name = "Omar" },
+            });
             state.SetLocked(true, admin: false);
             pipe.Broadcast(new IpcMessage
             {
@@ -110,6 +118,8 @@ public sealed class TransportTests
             var states = Channel.CreateUnbounded<IpcMessage>();
             var customer = new TaskCompletionSource<CustomerSessionDto>();
             var identify = new TaskCompletionSource();
+            var timers = 0;
+            tray.TimerUpdated += (_, _) => Interlocked.Increment(ref timers);
             tray.StateChanged += (_, s) => states.Writer.TryWrite(s);
             tray.CustomerChanged += (_, c) => customer.TrySetResult(c);
             tray.IdentifyRequested += (_, _) => identify.TrySetResult();
@@ -122,6 +132,7 @@ public sealed class TransportTests
 
             pipe.Broadcast(new IpcMessage { Type = IpcMessageType.Identify });
             await identify.Task.WaitAsync(Wait);
+            Assert.Equal(0, timers); // the welcome came before the identify, without the old timer
 
             // The overlay never covers the setup wizard, though the PC stays locked.
             state.InSetupHold = true;
