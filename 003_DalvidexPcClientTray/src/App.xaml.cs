@@ -40,6 +40,8 @@ public partial class App : Application
         // tray is already running, and its result becomes the process exit code.
         if (e.Args.Length >= 1 && e.Args[0] == UninstallVerifier.CliFlag)
         {
+            // The prompt is the only window: closing it must not end the app before the exit code is set.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var verification = UninstallVerifier.RunWithExistingApp(this, e.Args);
             Shutdown(verification);
             return;
@@ -71,6 +73,8 @@ public partial class App : Application
         _desktopWatch = new DesktopWatch();
         _overlay = new OverlayController();
         _warning = new WarningWindow();
+        // The identify banner is wanted most on a locked PC: it stays above the lock screen.
+        _overlay.KeptOnTop += (_, _) => _warning.KeepAbove();
 
         _hud = new HudWindow();
         _hud.WarningDue += (_, minutesLeft) =>

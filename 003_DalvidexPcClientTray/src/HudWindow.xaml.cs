@@ -113,7 +113,8 @@ public partial class HudWindow : Window
             : _adminOverride ? Strings.AdminOverrideTitle
             : _clock.IsSet ? HudClock.Format(_clock.Shown(now))
             : "";
-        if (!_locked && _clock.DueWarning(now) is { } minutesLeft)
+        // The service disarmed the session timer for a master unlock: its end is no longer due.
+        if (!_locked && !_adminOverride && _clock.DueWarning(now) is { } minutesLeft)
             WarningDue?.Invoke(this, minutesLeft);
     }
 

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Threading;
+using Dalvidex.PcClient.Shared;
 using WinForms = System.Windows.Forms;
 
 namespace Dalvidex.PcClient.Tray;
@@ -17,6 +19,9 @@ public sealed class OverlayController : IDisposable
     private readonly DispatcherTimer _keepOnTop = new() { Interval = KeepOnTopInterval };
     private string? _imagePath;
 
+    /// <summary>The lock screen was raised above everything: a banner that must stay visible raises itself again.</summary>
+    public event EventHandler? KeptOnTop;
+
     public OverlayController()
     {
         _keepOnTop.Tick += (_, _) => KeepOnTop();
@@ -31,9 +36,14 @@ public sealed class OverlayController : IDisposable
             return;
         }
 
-        // The service re-sends the state on every reconnect and image change: windows already up
-        // keep what the customer is typing and only take the new picture.
-        foreach (var window in _windows) window.SetImage(imagePath);
+        // The service re-sends the state on every reconnect, image change and admin password change:
+        // windows already up keep what the customer is typing and only take the new picture, unless
+        // their admin panel no longer matches whether a password is set.
+        foreach (var window in _windows)
+        {
+            window.SetImage(imagePath);
+            if ((window.AdminPanel.Visibility == Visibility.Visible) != AdminPassword.IsSet()) window.ResetPasswordPanel();
+        }
         KeepOnTop();
         _keepOnTop.Start();
     }
@@ -81,6 +91,7 @@ public sealed class OverlayController : IDisposable
         // in turn) and whenever something else took it; a window the customer is typing in keeps it.
         if (opened || !_windows.Any(w => w.IsActive))
             _windows.FirstOrDefault(w => w.DeviceName == WinForms.Screen.PrimaryScreen?.DeviceName)?.BringToFront();
+        KeptOnTop?.Invoke(this, EventArgs.Empty);
     }
 
     private void CloseAll()

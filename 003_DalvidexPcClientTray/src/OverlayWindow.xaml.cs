@@ -112,8 +112,9 @@ public partial class OverlayWindow : Window
             var bi = new BitmapImage();
             bi.BeginInit();
             // OnLoad reads the whole file during EndInit, so the file is not held open and can be
-            // replaced on disk while it is still being shown.
+            // replaced on disk while it is still being shown; past the image cache, so the new one is.
             bi.CacheOption = BitmapCacheOption.OnLoad;
+            bi.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             // DecodePixelWidth/Height intentionally NOT set: the native-
             // resolution image plus WPF's Fant downscale is what keeps a
             // screenshot crisp on a display WPF also had to upscale.
@@ -284,6 +285,8 @@ public partial class OverlayWindow : Window
             var bi = new BitmapImage();
             bi.BeginInit();
             bi.CacheOption = BitmapCacheOption.OnLoad;
+            // The service replaces the logo file in place: read the file, not the cached bitmap.
+            bi.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             bi.UriSource = new Uri(path);
             bi.EndInit();
             bi.Freeze();

@@ -71,7 +71,17 @@ public partial class WarningWindow : Window
         _hideTimer.Interval = shownFor;
         _hideTimer.Start();
         Show();
+        KeepAbove();
         AnchorTop();
+    }
+
+    /// <summary>Raises a banner that is up above the topmost windows raised after it (the lock screen).</summary>
+    public void KeepAbove()
+    {
+        if (!IsVisible) return;
+        // Topmost is applied only when it changes: off and on again puts the banner back on top.
+        Topmost = false;
+        Topmost = true;
     }
 
     /// <summary>Top centre of the primary screen's work area, clear of the HUD in the corner.</summary>
