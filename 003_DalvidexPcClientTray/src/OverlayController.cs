@@ -39,10 +39,11 @@ public sealed class OverlayController : IDisposable
         // The service re-sends the state on every reconnect, image change and admin password change:
         // windows already up keep what the customer is typing and only take the new picture, unless
         // their admin panel no longer matches whether a password is set.
+        var passwordSet = AdminPassword.IsSet();
         foreach (var window in _windows)
         {
             window.SetImage(imagePath);
-            if ((window.AdminPanel.Visibility == Visibility.Visible) != AdminPassword.IsSet()) window.ResetPasswordPanel();
+            if ((window.AdminPanel.Visibility == Visibility.Visible) != passwordSet) window.ResetPasswordPanel();
         }
         KeepOnTop();
         _keepOnTop.Start();
