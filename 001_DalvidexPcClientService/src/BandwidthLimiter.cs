@@ -113,11 +113,10 @@ public sealed class BandwidthLimiter : BackgroundService
 
         // -Default matches all traffic on the machine.
         long bps = (long)cap * 1000L;
-        RunPowerShell(
+        if (RunPowerShell(
             $"New-NetQosPolicy -Name '{QosPolicyName}' -Default " +
-            $"-ThrottleRateActionBitsPerSecond {bps} -PolicyStore ActiveStore -ErrorAction Stop");
-
-        _log.LogInformation("upload cap applied: {Kbps} kbps", cap);
+            $"-ThrottleRateActionBitsPerSecond {bps} -PolicyStore ActiveStore -ErrorAction Stop"))
+            _log.LogInformation("upload cap applied: {Kbps} kbps", cap);
     }
 
 
@@ -126,14 +125,15 @@ public sealed class BandwidthLimiter : BackgroundService
         RunPowerShell("Remove-NetQosPolicy -Name 'DalvidexUploadCap' -PolicyStore ActiveStore -Confirm:$false -ErrorAction SilentlyContinue");
     }
 
-    private void RunPowerShell(string command)
+    /// <summary>Whether the command ran and exited 0.</summary>
+    private bool RunPowerShell(string command)
     {
         // QoS policies exist on Windows alone: elsewhere say so once and leave the network be.
         if (!OperatingSystem.IsWindows())
         {
             if (!_toldNoQos) _log.LogWarning("upload caps need Windows QoS policies; none applied here");
             _toldNoQos = true;
-            return;
+            return false;
         }
         try
         {
@@ -147,26 +147,27 @@ public sealed class BandwidthLimiter : BackgroundService
                 RedirectStandardOutput = true,
             };
             using var p = Process.Start(psi);
-            if (p is null) return;
+            if (p is null) return false;
             // Waits at most 15 seconds for the command to finish.
             if (!p.WaitForExit(15000))
             {
                 // Kill a hung powershell rather than leave it running.
                 try { p.Kill(entireProcessTree: true); } catch { }
                 _log.LogWarning("QoS command timed out");
-                return;
+                return false;
             }
-            // A non-zero exit is only logged at debug level, so a failed command never throws into
-            // ApplyCurrent.
+            // A non-zero exit is logged and reported, never thrown into ApplyCurrent.
             if (p.ExitCode != 0)
             {
                 var err = p.StandardError.ReadToEnd();
-                _log.LogDebug("QoS command exit {Code}: {Err}", p.ExitCode, err.Trim());
+                _log.LogWarning("QoS command exit {Code}: {Err}", p.ExitCode, err.Trim());
             }
+            return p.ExitCode == 0;
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "failed to run QoS command");
+            return false;
         }
     }
 

@@ -134,11 +134,15 @@ public sealed class CommandRouter
             }
 
             // Does this command claim the LAN for the POS? Things only the POS ever sends — a timer to
-            // start or end, a screen image, a policy. A PIN unlock is deliberately NOT one of these:
-            // it carries no payload, so treating it as a claim would let anyone on the LAN seize it.
+            // start or end, a screen image, a policy. A lock or PIN unlock is deliberately NOT one of
+            // these: it carries no payload, so treating it as a claim would let anyone on the LAN seize it.
             // Those rely on an address the POS has already proven it holds.
-            bool posCommand = req.Cmd is "lock" or "unlock" or "set-timer" or "set-image"
+            bool posCommand = req.Cmd is "set-timer" or "set-image"
                 or "set-policy" or "set-menu" or "set-bill" or "set-customer" or "set-usb-policy";
+            // A program on this PC may neither unlock it nor set what only the cashier sets (time,
+            // menu, bill, policy): the Admin APP unlocks through admin-unlock and its password.
+            if (fromLocalhost && (posCommand || req.Cmd == "unlock"))
+                return new PcResponse { Ok = false, DeviceId = _state.DeviceId, Error = req.Cmd + " is accepted from the POS only" };
             // Any command from the paired POS is proof of contact.
             if (!fromLocalhost) PosContact.Touch();
 

@@ -16,20 +16,25 @@ public sealed class CommandRouterTests
         new() { OrderItems = [new CafeOrderItemDto { Id = id, VariationId = "large", Qty = qty }] };
 
     [Fact]
-    public void PosUnlockAndLockSurviveARestartAndClaimThePc()
+    public void PosUnlockAndLockSurviveARestartAndOnlyThePosUnlocks()
     {
         using var h = new ServiceHarness();
         var state = h.Get<LockState>();
         Assert.True(state.IsLocked); // a PC with no stored state starts locked
-        Assert.False(state.IsClaimed);
+        Assert.Equal("unlock is accepted from the POS only", h.Local("unlock").Error);
+        Assert.True(state.IsLocked);
 
         var r = h.FromPos("unlock");
 
         Assert.Equal((true, "unlocked"), (r.Ok, r.Status));
-        Assert.True(state.IsClaimed);
         Assert.False(new LockState(NullLogger<LockState>.Instance).IsLocked); // a restarted service keeps the session
         Assert.Equal("locked", h.FromPos("lock").Status);
         Assert.True(new LockState(NullLogger<LockState>.Instance).IsLocked);
+        // A payload-less lock or unlock is anyone's on the LAN: it neither claims the PC nor pairs its sender.
+        Assert.False(state.IsClaimed);
+        Assert.Equal("not_pos", h.FromPos("update-begin").Error);
+        h.FromPos("set-image", new() { ImageBase64 = "" });
+        Assert.True(state.IsClaimed);
     }
 
     [Fact]
@@ -62,6 +67,8 @@ public sealed class CommandRouterTests
         h.FromPos("set-timer", new() { RemainingMs = 60_000, Limited = true });
         Assert.True(h.Get<SessionTimer>().IsArmed);
 
+        Assert.Equal("set-timer is accepted from the POS only", h.Local("set-timer", new() { RemainingMs = 1, Limited = false }).Error);
+        Assert.True(h.Get<SessionTimer>().IsArmed);
         h.FromPos("set-timer", new() { RemainingMs = 1, Limited = false });
 
         Assert.False(h.Get<SessionTimer>().IsArmed);
@@ -236,7 +243,7 @@ public sealed class CommandRouterTests
         var login = new PcRequestPayload { Phone = " 0100 ", Password = "pw" };
         Assert.Equal("cashier_offline", h.Local("submit-login", login).Error);
 
-        h.FromPos("lock"); // heard, and now the paired POS
+        h.FromPos("set-image", new() { ImageBase64 = "" }); // heard, and now the paired POS
         Assert.Equal("missing phone or password", h.Local("submit-login", new() { Phone = "0100" }).Error);
         h.Local("submit-login", login);
         var id = h.Local("submit-login", login).RequestIdEcho; // a retry replaces the first

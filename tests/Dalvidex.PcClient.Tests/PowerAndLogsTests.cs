@@ -93,7 +93,7 @@ public sealed class PowerAndLogsTests
                 new() { UpdateVersion = "99.0.0", UpdateOffset = offset, UpdateChunkBase64 = Convert.ToBase64String(setup[from..to]) };
             PcRequestPayload Commit(string s) => new() { UpdateVersion = "99.0.0", Sha256 = s };
 
-            h.FromPos("lock"); // pairs the POS: only it may send a setup
+            h.FromPos("set-image", new() { ImageBase64 = "" }); // pairs the POS: only it may send a setup
             Assert.Equal("not_pos", h.Local("update-begin", Begin(sha)).Error);
 
             // The package announced does not match its bytes: discarded at commit.
