@@ -58,9 +58,9 @@ public partial class App : Application
         }
 
         var sessionId = Process.GetCurrentProcess().SessionId;
-        // The Global\ prefix makes the lock machine-wide, so only one tray runs across all logon
-        // sessions, not one per session; it is released in OnExit.
-        _singleInstance = new Mutex(true, "Global\\BelmeRa.Tray", out var isFirstInstance);
+        // The Local\ prefix keeps the lock to this logon session, so each user who logs on gets a
+        // tray of their own; it is released in OnExit.
+        _singleInstance = new Mutex(true, "Local\\BelmeRa.Tray", out var isFirstInstance);
         if (!isFirstInstance)
         {
             Log($"tray not started in session {sessionId} — another tray already holds the single-instance lock");

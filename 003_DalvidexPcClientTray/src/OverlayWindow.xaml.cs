@@ -212,12 +212,14 @@ public partial class OverlayWindow : Window
         // The default wordmark reads 112px; when the cafe's own name takes
         // the spot it is set leaner, and a long name smaller still.
         BrandWordmark.FontSize = !hasName ? 112 : cafeName!.Length > 18 ? 64 : 96;
+        // Only the cafe's own logo replaces the wordmark; the bundled mark sits above it.
+        var ownLogo = logo != null && logo.UriSource != DefaultLogoUri;
         // With the cafe's own logo, the owner's name carries the branding instead.
-        BrandWordmark.Visibility = logo == null ? Visibility.Visible : Visibility.Collapsed;
+        BrandWordmark.Visibility = ownLogo ? Visibility.Collapsed : Visibility.Visible;
         CafeNameLabel.Text = cafeName;
-        // The separate name label appears only under a real logo. Without one, the name already
-        // sits in the wordmark slot.
-        CafeNameLabel.Visibility = logo != null && hasName ? Visibility.Visible : Visibility.Collapsed;
+        // The separate name label appears only under the cafe's own logo. Without one, the name
+        // already sits in the wordmark slot.
+        CafeNameLabel.Visibility = ownLogo && hasName ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private static (Brush Background, Brush Accent, Brush Pill) DesignPalette(string? design)
@@ -593,6 +595,8 @@ public partial class OverlayWindow : Window
 
     private async void OnAdminUnlockClick(object sender, RoutedEventArgs e)
     {
+        // Enter in the password box comes here even while a request is in flight.
+        if (!UnlockButton.IsEnabled) return;
         // Only an empty password is rejected here; whether it is correct is decided by the agent.
         var pw = OverlayPassword.Password;
         if (string.IsNullOrEmpty(pw))

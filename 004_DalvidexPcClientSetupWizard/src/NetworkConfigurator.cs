@@ -174,6 +174,9 @@ public sealed class NetworkConfigurator
         }
         else
         {
+            // An empty list leaves DNS as it is: clear what the plan wrote when there were none before.
+            if (previous.DnsServers.Count == 0)
+                await RunNetshAsync($"interface ipv4 set dnsservers name={adapter.Index} source=static address=none");
             await WriteStaticAsync(adapter.Index, previous.Address, previous.Mask,
                                    previous.Gateway, previous.DnsServers);
             // The address check comes first, so the adapter is read back only once the address is
