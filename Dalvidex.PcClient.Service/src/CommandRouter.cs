@@ -783,8 +783,8 @@ public sealed class CommandRouter
         if (_state.IsLocked)
             return new PcResponse { Ok = false, DeviceId = _state.DeviceId, Error = "locked" };
         // The cafe decides whether customers may extend themselves at all.
-        var billCheck = CafeStore.TryGetBill();
-        if (billCheck is not null && !billCheck.AllowTime)
+        var bill = CafeStore.TryGetBill();
+        if (bill is not null && !bill.AllowTime)
             return new PcResponse { Ok = false, DeviceId = _state.DeviceId, Error = "time requests disabled" };
         int minutes = payload?.Minutes ?? 0;
         if (minutes is < 1 or > 180)

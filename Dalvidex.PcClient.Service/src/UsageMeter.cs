@@ -20,7 +20,7 @@ public sealed class UsageMeter : BackgroundService
     private static readonly TimeSpan SampleInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan PersistInterval = TimeSpan.FromSeconds(30);
 
-    private readonly LockState _lock;
+    private readonly LockState _lockState;
     private readonly PolicyStore _policy;
     private readonly ILogger<UsageMeter> _log;
     private readonly object _gate = new();
@@ -33,13 +33,13 @@ public sealed class UsageMeter : BackgroundService
     /// <summary>Raised when crossing the daily quota in either direction.</summary>
     public event EventHandler<bool>? QuotaStateChanged;
 
-    public UsageMeter(LockState @lock, PolicyStore policy, ILogger<UsageMeter> log)
+    public UsageMeter(LockState lockState, PolicyStore policy, ILogger<UsageMeter> log)
     {
-        _lock = @lock;
+        _lockState = lockState;
         _policy = policy;
         _log = log;
         _state = Load() ?? new UsageState { Day = Today() };
-        _lock.Changed += OnLockChanged;
+        _lockState.Changed += OnLockChanged;
     }
 
     public bool QuotaExceeded { get { lock (_gate) return _quotaExceeded; } }
@@ -129,7 +129,7 @@ public sealed class UsageMeter : BackgroundService
             QuotaStateChanged?.Invoke(this, newlyExceeded);
             if (newlyExceeded && _policy.Current.QuotaAction == "lock")
             {
-                _lock.SetLocked(true, false);
+                _lockState.SetLocked(true, false);
             }
         }
     }
@@ -139,7 +139,7 @@ public sealed class UsageMeter : BackgroundService
         var policy = _policy.Current;
         if (policy.DailyQuotaMb is not > 0) return false;
         var used = _state.BytesDownDay + _state.BytesUpDay;
-        return used >= (long)policy.DailyQuotaMb.Value * 1024 * 1024;
+        return used >= policy.DailyQuotaMb.Value * 1024 * 1024;
     }
 
     private void RollDayIfNeeded()
@@ -225,7 +225,7 @@ public sealed class UsageMeter : BackgroundService
 
     public override void Dispose()
     {
-        _lock.Changed -= OnLockChanged;
+        _lockState.Changed -= OnLockChanged;
         base.Dispose();
     }
 

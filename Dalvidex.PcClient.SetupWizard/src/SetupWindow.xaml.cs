@@ -326,14 +326,14 @@ public partial class SetupWindow : Window
         var alreadyLinked = File.Exists(DeviceIdentity.ClaimedFlagPath);
 
         // A PC already linked to the cashier app gets a note when its address has changed.
-        var changedForThisRun = _adaptersAtStart.FirstOrDefault(a => a.Index == _adapter?.Index)?.Addressing.Address;
+        var addressAtStart = _adaptersAtStart.FirstOrDefault(a => a.Index == _adapter?.Index)?.Addressing.Address;
         // The note compares the address this adapter had when the window opened with what it holds
         // now. It is shown only for an already linked PC, and only when both addresses are known.
-        var changed = alreadyLinked && current is not null && changedForThisRun is not null
-                      && !changedForThisRun.Equals(current.Address);
+        var changed = alreadyLinked && current is not null && addressAtStart is not null
+                      && !addressAtStart.Equals(current.Address);
         AddressChangedNote.Visibility = Shown(changed);
         AddressChangedText.Text = changed
-            ? SetupStrings.AddressChanged(changedForThisRun!.ToString(), current!.Address.ToString())
+            ? SetupStrings.AddressChanged(addressAtStart!.ToString(), current!.Address.ToString())
             : "";
         LinkedText.Visibility = Shown(alreadyLinked);
         NextStepsPanel.Visibility = Shown(!alreadyLinked);

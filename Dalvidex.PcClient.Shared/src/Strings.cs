@@ -253,11 +253,11 @@ public static class LanguagePref
 
             try
             {
-                if (File.Exists(Path_))
+                if (File.Exists(PrefPath))
                 {
                     // Trimming and lower-casing accept a hand-edited file such as "AR" followed by
                     // a newline.
-                    string stored = File.ReadAllText(Path_).Trim().ToLowerInvariant();
+                    string stored = File.ReadAllText(PrefPath).Trim().ToLowerInvariant();
                     // Any other content, an empty file or an unreadable file counts as English, so
                     // a damaged file can never leave the screens without text.
                     if (stored is "ar" or Default)
@@ -302,9 +302,9 @@ public static class LanguagePref
             // Writing to a temporary file and then moving it over the real one means a crash
             // mid-write leaves the old file intact, not a half-written one.
             Directory.CreateDirectory(DeviceIdentity.ConfigDirectory);
-            string temporary = Path_ + ".tmp";
+            string temporary = PrefPath + ".tmp";
             File.WriteAllText(temporary, normalized);
-            File.Move(temporary, Path_, overwrite: true);
+            File.Move(temporary, PrefPath, overwrite: true);
         }
         catch
         {
@@ -319,8 +319,8 @@ public static class LanguagePref
     public static void Invalidate() => _cached = null;
 
     /// <summary>
-    /// Path_ is initialised when the class is first used, so DeviceIdentity.ConfigDirectory has to
+    /// PrefPath is initialised when the class is first used, so DeviceIdentity.ConfigDirectory has to
     /// be usable by then.
     /// </summary>
-    private static readonly string Path_ = Path.Combine(DeviceIdentity.ConfigDirectory, "language.txt");
+    private static readonly string PrefPath = Path.Combine(DeviceIdentity.ConfigDirectory, "language.txt");
 }
