@@ -112,7 +112,7 @@ public sealed class BandwidthLimiter : BackgroundService
         if (kbps is not { } cap || cap <= 0) return;
 
         // -Default matches all traffic on the machine.
-        long bps = (long)cap * 1000L;
+        long bps = cap * 1000L;
         if (RunPowerShell(
             $"New-NetQosPolicy -Name '{QosPolicyName}' -Default " +
             $"-ThrottleRateActionBitsPerSecond {bps} -PolicyStore ActiveStore -ErrorAction Stop"))

@@ -34,8 +34,7 @@ public sealed class SetupHoldWatcher : BackgroundService
         using var timer = new PeriodicTimer(CheckInterval);
         do
         {
-            var stamp = SetupHold.StartedAtUtc();
-            _state.InSetupHold = stamp is { } startedAt
+            _state.InSetupHold = SetupHold.StartedAtUtc() is { } startedAt
                 && (DateTime.UtcNow - startedAt < SetupHold.WizardLaunchGrace || WizardRunning());
         }
         while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false));

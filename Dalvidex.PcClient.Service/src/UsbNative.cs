@@ -137,10 +137,9 @@ internal static class UsbNative
     /// the volume is mounted, which is how the control finds out it must retry.</summary>
     public static string? VolumeSerial(char driveLetter)
     {
-        uint serial, maxLen, flags;
         // A serial of zero is treated like a failed call, so a volume without a usable serial is
         // reported as not yet mounted.
-        if (!GetVolumeInformationW(driveLetter + ":\\", null, 0, out serial, out maxLen, out flags, null, 0) || serial == 0)
+        if (!GetVolumeInformationW(driveLetter + ":\\", null, 0, out var serial, out _, out _, null, 0) || serial == 0)
             return null;
         // Eight upper-case hex digits keep the text fixed-width. For example, serial 0x1A2B3C4D
         // becomes "VOL-1A2B3C4D", and serial 0xFF becomes "VOL-000000FF".

@@ -42,8 +42,7 @@ public partial class App : Application
         {
             // The prompt is the only window: closing it must not end the app before the exit code is set.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var verification = UninstallVerifier.RunWithExistingApp(this, e.Args);
-            Shutdown(verification);
+            Shutdown(UninstallVerifier.RunWithExistingApp(this, e.Args));
             return;
         }
 

@@ -44,11 +44,10 @@ public sealed class PhoneStorageProbe : IDisposable
             if (!_phonesPresent) continue;
             try
             {
-                var phoneStorage = ReadPhoneStorage();
                 _ipc.SendAsync(new IpcMessage
                 {
                     Type = IpcMessageType.PhoneStorageReport,
-                    PhoneStorage = phoneStorage
+                    PhoneStorage = ReadPhoneStorage()
                 });
             }
             catch
