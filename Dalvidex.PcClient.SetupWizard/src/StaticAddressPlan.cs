@@ -6,9 +6,9 @@ namespace Dalvidex.PcClient.SetupWizard;
 /// A proposed static address: what the wizard offers on the network page and
 /// compares against the adapter's current settings.
 /// </summary>
-/// <param name="Address">The host address the clinic network should use.</param>
+/// <param name="Address">The host address the cafe network should use.</param>
 /// <param name="Mask">The subnet mask the address sits in.</param>
-/// <param name="Gateway">The clinic router, or null when there is none on the network.</param>
+/// <param name="Gateway">The cafe router, or null when there is none on the network.</param>
 /// <param name="DnsServers">Name servers, in the order they were offered.</param>
 public sealed record StaticAddressPlan(IPAddress Address, IPAddress Mask, IPAddress? Gateway, IReadOnlyList<IPAddress> DnsServers)
 {
@@ -47,7 +47,7 @@ public sealed record StaticAddressPlan(IPAddress Address, IPAddress Mask, IPAddr
             router = parsed;
         }
 
-        // Name servers may be left blank.  When they are, the clinic router is
+        // Name servers may be left blank.  When they are, the cafe router is
         // used as the name server.
         var servers = new List<IPAddress>();
         foreach (var text in new[] { primaryDns, secondaryDns })
